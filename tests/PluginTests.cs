@@ -35,7 +35,15 @@ public class PluginTests : IDisposable
     private string Output => _out.ToString();
     private string FilePath(string name) => Path.Combine(_dir, name);
     private void Write(string name, params string[] lines) => File.WriteAllLines(FilePath(name), lines);
-    private int Count(string text) => Output.Split('\n').Count(l => l.TrimEnd('\r') == text);
+    private string[] Lines => Output.Split('\n').Select(l => l.TrimEnd('\r')).ToArray();
+    private int Count(string text) => Lines.Count(l => l == text);
+
+    // A file the admin edits during a run, stamped later than the plugin's last read of it.
+    private void Edit(string name, params string[] lines)
+    {
+        Write(name, lines);
+        File.SetLastWriteTimeUtc(FilePath(name), DateTime.UtcNow.AddMinutes(1));
+    }
 
     // Loads the plugin as the loader does (unloading an earlier one), then starts the game.
     private void Load(bool server = true)
@@ -78,7 +86,7 @@ public class PluginTests : IDisposable
         Frame(4.9f);
         Assert.DoesNotContain("RPC SYVEVEX_Msg", Output);
         Frame(0.2f);
-        string[] lines = Output.Split('\n').Select(l => l.TrimEnd('\r')).ToArray();
+        string[] lines = Lines;
         int sent = Array.IndexOf(lines, "RPC SYVEVEX_Msg to 5: Welcome to SYVEVEX, Ann!");
         Assert.Contains(lines[sent + 1], jokes);
 
@@ -107,8 +115,7 @@ public class PluginTests : IDisposable
     public void HotReloadAppliesOnlyAfterTenSeconds()
     {
         Load();
-        Write("syvevex_messages.txt", DateTime.Now.ToString("HH:mm:ss") + " Reloaded");
-        File.SetLastWriteTimeUtc(FilePath("syvevex_messages.txt"), DateTime.UtcNow.AddMinutes(1));
+        Edit("syvevex_messages.txt", DateTime.Now.ToString("HH:mm:ss") + " Reloaded");
         Frame(10f);
         Assert.Equal(0, Count("RPC SYVEVEX_Msg to everybody: Reloaded"));
         Frame(0.5f);
@@ -129,8 +136,7 @@ public class PluginTests : IDisposable
         Assert.Equal(1, Count("RPC SYVEVEX_Msg to 42: Hi Ann"));
         Assert.Equal(1, Count("RPC SYVEVEX_Msg to 7: Hi Bob"));
 
-        Write("syvevex_welcome.txt", "0");
-        File.SetLastWriteTimeUtc(FilePath("syvevex_welcome.txt"), DateTime.UtcNow.AddMinutes(1));
+        Edit("syvevex_welcome.txt", "0");
         Frame(11f);
         Join("Cy", 9);
         Frame(1f);
@@ -150,7 +156,7 @@ public class PluginTests : IDisposable
             if (uid == 2) Assert.Equal("2", File.ReadAllText(FilePath("syvevex_joke_index.txt")));
         }
         Frame(0.1f);
-        string[] sent = Output.Split('\n').Where(l => l.StartsWith("RPC")).Select(l => l.Substring(l.IndexOf(": ") + 2)).ToArray();
+        string[] sent = Lines.Where(l => l.StartsWith("RPC")).Select(l => l.Substring(l.IndexOf(": ") + 2)).ToArray();
         Assert.Equal(jokes, sent.Take(8).Order());
         Assert.Equal(jokes, sent.Skip(8).Order());
         Assert.NotEqual(sent.Take(8), sent.Skip(8)); // reshuffled for the next pass
