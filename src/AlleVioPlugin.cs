@@ -287,9 +287,9 @@ namespace AlleVio
             TimeSpan tod = now.TimeOfDay;
             foreach (var entry in _schedule)
             {
-                // The time of day itself is the key, so two lines with the same time share one
-                // entry here and only the first of them fires that day.
-                string key = entry.Key.ToString();
+                // The time of day and the text are the key, so two lines with the same time each
+                // fire once that day.
+                string key = entry.Key + " " + entry.Value;
                 if (_firedToday.Contains(key)) continue;
 
                 // Fire within the first 20 seconds past the scheduled time

@@ -98,10 +98,11 @@ public class PluginTests : IDisposable
     [Fact]
     public void ScheduleSendsDueLineOnceOnServerOnlyAndSkipsBadLines()
     {
-        Write("syvevex_messages.txt", "# comment", "", DateTime.Now.ToString("HH:mm:ss") + " Hello all", "7pm Party", "12:00");
+        string now = DateTime.Now.ToString("HH:mm:ss");
+        Write("syvevex_messages.txt", "# comment", "", now + " Hello all", "7pm Party", "12:00", now + " Hello again");
         Load(server: false);
         Assert.Contains("[Warning:AlleVio] Could not parse schedule line: 7pm Party", Output);
-        Assert.Contains("Loaded 1 scheduled message(s)", Output);
+        Assert.Contains("Loaded 2 scheduled message(s)", Output);
 
         Frame(1f);
         Assert.Equal(0, Count("RPC SYVEVEX_Msg to everybody: Hello all"));
@@ -109,6 +110,7 @@ public class PluginTests : IDisposable
         Frame(1f);
         Frame(1f);
         Assert.Equal(1, Count("RPC SYVEVEX_Msg to everybody: Hello all"));
+        Assert.Equal(1, Count("RPC SYVEVEX_Msg to everybody: Hello again"));
     }
 
     [Fact]
