@@ -262,7 +262,7 @@ namespace AlleVio
                         Logger.LogInfo("Sending welcome to peer " + pw.Uid + ": " + pw.Text);
                         // The peer uid sends the text to that player alone; Broadcast below uses 0
                         // to reach everyone.
-                        ZRoutedRpc.instance.InvokeRoutedRPC(pw.Uid, "SYVEVEX_Msg", new object[] { pw.Text });
+                        ZRoutedRpc.instance.InvokeRoutedRPC(pw.Uid, "SYVEVEX_Msg", pw.Text);
                     }
                     else
                     {
@@ -305,7 +305,7 @@ namespace AlleVio
         {
             if (ZRoutedRpc.instance == null) return;
             Logger.LogInfo("Broadcasting: " + text);
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "SYVEVEX_Msg", new object[] { text });
+            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "SYVEVEX_Msg", text);
         }
 
         private const float HoldSeconds = 15f;
@@ -318,7 +318,7 @@ namespace AlleVio
             {
                 // The handler is registered on every ZRoutedRpc built, on the server and each
                 // client, so a fresh instance after a reconnect has it too.
-                __instance.Register<string>("SYVEVEX_Msg", new Action<long, string>(RPC_SYVEVEX_Msg));
+                __instance.Register<string>("SYVEVEX_Msg", RPC_SYVEVEX_Msg);
             }
         }
 
