@@ -160,9 +160,8 @@ namespace AlleVio
                     "Welcome to SYVEVEX, {name}!"
                 });
 
-            string[] lines = File.ReadAllLines(_welcomeFile);
             var data = new List<string>();
-            foreach (string raw in lines)
+            foreach (string raw in File.ReadAllLines(_welcomeFile))
             {
                 string line = raw.Trim();
                 if (line.Length == 0 || line.StartsWith("#")) continue;
@@ -196,8 +195,7 @@ namespace AlleVio
                     "18:29 Server restarts in 1 minute. Find somewhere safe!"
                 });
 
-            string[] lines = File.ReadAllLines(_scheduleFile);
-            foreach (string raw in lines)
+            foreach (string raw in File.ReadAllLines(_scheduleFile))
             {
                 string line = raw.Trim();
                 if (line.Length == 0 || line.StartsWith("#")) continue;
